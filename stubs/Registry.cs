@@ -2,6 +2,7 @@
 // folder that the WINDOWS_STANDIN environment variable names: the hives HKEY_LOCAL_MACHINE,
 // HKEY_CURRENT_USER and HKEY_USERS are folders in it, a key is a folder, a value is a file named
 // after the value holding its data as text, and a key's unnamed (default) value is the file "@".
+// A value file that holds a zero byte is binary data, read as bytes, as Windows gives REG_BINARY.
 // Without WINDOWS_STANDIN the hives are empty. Only the members that src/ calls are here.
 using System;
 using System.IO;
@@ -82,7 +83,10 @@ namespace Microsoft.Win32
         {
             var file = Folder == null ? null : Path.Combine(Folder, string.IsNullOrEmpty(name) ? "@" : name);
 
-            return File.Exists(file) ? File.ReadAllText(file) : defaultValue;
+            if (!File.Exists(file)) return defaultValue;
+
+            var data = File.ReadAllBytes(file);
+            return Array.IndexOf(data, (byte)0) < 0 ? File.ReadAllText(file) : data;
         }
 
         /// <summary>

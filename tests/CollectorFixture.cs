@@ -24,9 +24,11 @@ namespace LogCollector.Tests
         private const string AddInLogPath = @"C:\Users\Public\PhishingReporter\Log";
         public const string Sid = "S-1-5-21-1-2-3-1001";
         public const string TestVariable = "LOGCOLLECTOR_TEST_VARIABLE";
+        // Binary, as Windows keeps the resiliency DisabledItems values.
+        private const string DisabledItem = "\u0001\0\0\0a\0";
 
         public string Machine { get; } = Directory.CreateTempSubdirectory().FullName;
-        public string DiagnosticTool => Path.Combine(Machine, "DiagnosticTool");
+        public string DiagnosticTool => Path.Combine(Machine, "Diagnostic Tool");
         private ZipArchive _zip;
         private string _packageFolder;
 
@@ -48,16 +50,19 @@ namespace LogCollector.Tests
             Write(Machine, "HKEY_LOCAL_MACHINE/SOFTWARE/Microsoft/Office/16.0/Outlook/Bitness", "x64");
             Write(Machine, "HKEY_CURRENT_USER/SOFTWARE/Microsoft/Office/Outlook/AddIns/PhishingReporter.AddIn/LoadBehavior", "3");
             Write(Machine, "HKEY_CURRENT_USER/SOFTWARE/Microsoft/Office/16.0/Outlook/Resiliency/DoNotDisableAddinList/PhishingReporter.AddIn", "1");
-            Write(Machine, "HKEY_CURRENT_USER/SOFTWARE/Microsoft/Office/16.0/Outlook/Resiliency/DisabledItems/4F1A", "disabled item");
+            Write(Machine, "HKEY_CURRENT_USER/SOFTWARE/Microsoft/Office/16.0/Outlook/Resiliency/DisabledItems/4F1A", DisabledItem);
             Write(Machine, $"HKEY_LOCAL_MACHINE/SOFTWARE/Microsoft/Windows NT/CurrentVersion/ProfileList/{Sid}/ProfileImagePath", @"C:\Users\jdoe");
             Write(Machine, $"HKEY_USERS/{Sid}/SOFTWARE/Microsoft/Office/16.0/Outlook/Profiles/Outlook/9375CFF0413111d3B88A00104B2A6676/00000002/Account Name", "jdoe@example.com");
+            Directory.CreateDirectory(Path.Combine(Machine, $"HKEY_USERS/{Sid}/SOFTWARE/Microsoft/Office/16.0/Outlook/Profiles/New profile"));
+            Write(Machine, $"HKEY_USERS/{Sid}/SOFTWARE/Microsoft/Office/16.0/Outlook/Resiliency/DisabledItems/5B2C", DisabledItem);
             Write(Machine, $"HKEY_USERS/{Sid}/SOFTWARE/Microsoft/Office/Outlook/AddIns/UserAddIn/LoadBehavior", "2");
             Write(Machine, "HKEY_USERS/S-1-5-18/Volatile Environment/USERNAME", "SYSTEM");
             Write(Machine, $"HKEY_USERS/{Sid}_Classes/Local Settings/MrtCache", "cache");
 
-            // Service manager: the diagnostic service and its tool's folder.
+            // Service manager: the diagnostic service, registered with a quoted path and an argument,
+            // and its tool's folder.
             Write(Machine, "HKEY_LOCAL_MACHINE/SYSTEM/CurrentControlSet/Services/IxvevanPhishDiag/Start", "2");
-            Write(Machine, "HKEY_LOCAL_MACHINE/SYSTEM/CurrentControlSet/Services/IxvevanPhishDiag/ImagePath", Path.Combine(DiagnosticTool, "Diag.exe"));
+            Write(Machine, "HKEY_LOCAL_MACHINE/SYSTEM/CurrentControlSet/Services/IxvevanPhishDiag/ImagePath", $"\"{Path.Combine(DiagnosticTool, "Diag.exe")}\" -service");
             Write(DiagnosticTool, "Diag.exe", "tool");
             Write(DiagnosticTool, "Config/settings.json", "{}");
 

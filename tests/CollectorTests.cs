@@ -1,7 +1,13 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
+using IxdeRio.Utils.LogCollector.Helper;
+using IxdeRio.Utils.LogCollector.Workers;
+using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
 namespace LogCollector.Tests
@@ -63,6 +69,21 @@ namespace LogCollector.Tests
         }
 
         [Fact]
+        public async Task Packer_KeepsTheLogFolderWhenPackingFails()
+        {
+            // The fixture's run has made this run's zip already, so packing again throws.
+            var log = Path.Combine(AppContext.BaseDirectory, LogManagement.TargetFilename, "Kept.log");
+            Directory.CreateDirectory(Path.GetDirectoryName(log));
+            File.WriteAllText(log, "kept");
+            var packer = new Packer(NullLogger<Packer>.Instance);
+
+            await packer.StartAsync(CancellationToken.None);
+            await packer.ExecuteTask;
+
+            Assert.True(File.Exists(log));
+        }
+
+        [Fact]
         public void InstalledProgramsInfo_LogsEntriesWithValuesFromEachView()
         {
             var log = _fixture.Read("InstalledProgramsInfo.log");
@@ -86,7 +107,7 @@ namespace LogCollector.Tests
             Assert.Contains("PhishingReporter.AddIn\n\tLoadBehavior: 3", log);
             Assert.Contains("Registry Path: HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Office\\Outlook\\AddIns\n\tEMPTY", log);
             Assert.Contains("Registry Path: HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Office\\16.0\\Outlook\\Resiliency\\DoNotDisableAddinList\n\tPhishingReporter.AddIn: 1", log);
-            Assert.Contains("Registry Path: HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Office\\16.0\\Outlook\\Resiliency\\DisabledItems\n\t4F1A: disabled item", log);
+            Assert.Contains("Registry Path: HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Office\\16.0\\Outlook\\Resiliency\\DisabledItems\n\t4F1A: 01-00-00-00-61-00", log);
         }
 
         [Fact]
@@ -98,6 +119,7 @@ namespace LogCollector.Tests
             Assert.Contains("Profile: Outlook, Account: 00000002", log);
             Assert.Contains("\tAccount Name: jdoe@example.com", log);
             Assert.Contains("-UserAddIn", log);
+            Assert.Contains("\t5B2C: 01-00-00-00-61-00", log);
             Assert.DoesNotContain("SID: S-1-5-18", log);
             Assert.DoesNotContain("_Classes", log);
         }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using IxdeRio.Utils.LogCollector.Helper;
 using IxdeRio.Utils.LogCollector.Workers;
 using Xunit;
 
@@ -29,6 +30,26 @@ namespace LogCollector.Tests
             finally
             {
                 Directory.Delete(root, recursive: true);
+            }
+        }
+
+        [Fact]
+        public void CopyDirectoryWithStructure_MakesTheTargetForAFolderWithoutSubfolders()
+        {
+            var source = Directory.CreateTempSubdirectory().FullName;
+            var target = source + "-copy";
+            try
+            {
+                File.WriteAllText(Path.Combine(source, "PhishingReporter.dll"), "add-in");
+
+                DirectoryHelper.CopyDirectoryWithStructure(source, target);
+
+                Assert.Equal("add-in", File.ReadAllText(Path.Combine(target, "PhishingReporter.dll")));
+            }
+            finally
+            {
+                Directory.Delete(source, recursive: true);
+                if (Directory.Exists(target)) Directory.Delete(target, recursive: true);
             }
         }
 

@@ -10,7 +10,8 @@ namespace IxdeRio.Utils.LogCollector.Helper
         /// </summary>
         public static void CopyDirectoryWithStructure(string sourcePath, string targetPath)
         {
-            //Create all of the directories
+            //Create all of the directories, the target itself first
+            Directory.CreateDirectory(targetPath);
             foreach (string dirPath in Directory.EnumerateDirectories(sourcePath, "*", SearchOption.AllDirectories))
                 Directory.CreateDirectory(dirPath.Replace(sourcePath, targetPath));
 

@@ -37,8 +37,10 @@ namespace IxdeRio.Utils.LogCollector.Workers
             string diagnosticPath = GetDiagnosticToolPath();
             if (!string.IsNullOrWhiteSpace(diagnosticPath))
             {
-                // ImagePath names the executable, so its folder is what gets copied.
-                diagnosticPath = Path.GetDirectoryName(diagnosticPath);
+                // ImagePath names the executable, quoted where its path has spaces and followed by
+                // any arguments, so the folder of the part up to ".exe" is what gets copied.
+                var exeEnd = diagnosticPath.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                diagnosticPath = Path.GetDirectoryName((exeEnd < 0 ? diagnosticPath : diagnosticPath.Substring(0, exeEnd + 4)).Trim('"'));
                 Logger.LogInformation("Diagnostic Tool Path: " + diagnosticPath);
 
                 var basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -69,8 +71,9 @@ namespace IxdeRio.Utils.LogCollector.Workers
             Logger.LogInformation($"Service Start Type: {service.StartType}");
             // A missing key or value results in an empty string, which the caller takes as "path
             // unknown".
-            var path = Registry.LocalMachine
-                .OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\IxvevanPhishDiag")?.GetValue("ImagePath", string.Empty);
+            using var serviceKey = Registry.LocalMachine
+                .OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\IxvevanPhishDiag");
+            var path = serviceKey?.GetValue("ImagePath", string.Empty);
 
             string stringPath = path?.ToString();
 

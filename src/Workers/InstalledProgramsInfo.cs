@@ -40,13 +40,13 @@ namespace IxdeRio.Utils.LogCollector.Workers
             using (key)
             {
                 StringBuilder sb = new StringBuilder();
-                var regkey = key.OpenSubKey(subKey);
+                using var regkey = key.OpenSubKey(subKey);
                 Logger.LogInformation(key.Name + "\\" + subKey);
                 if (regkey == null) return;
                 foreach (var subKeyName in regkey.GetSubKeyNames())
                 {
                     sb.Clear();
-                    var regSubKey = regkey.OpenSubKey(subKeyName);
+                    using var regSubKey = regkey.OpenSubKey(subKeyName);
                     // Entries with no values are skipped, so empty uninstall stubs are not logged.
                     if (regSubKey == null || regSubKey.ValueCount == 0) continue;
                     sb.AppendLine(key.Name + " " + subKey + " - " + subKeyName);

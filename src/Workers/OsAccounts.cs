@@ -172,14 +172,14 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 var profileNames = subkeyNames;
                 foreach (var profileName in profileNames)
                 {
-                    var accounts = profileKey.OpenSubKey(profileName + @"\9375CFF0413111d3B88A00104B2A6676");
-                    var accountNames = accounts.GetSubKeyNames();
+                    using var accounts = profileKey.OpenSubKey(profileName + @"\9375CFF0413111d3B88A00104B2A6676");
+                    var accountNames = accounts?.GetSubKeyNames() ?? Array.Empty<string>();
 
                     foreach (var accountName in accountNames)
                     {
                         sb.AppendLine("Profile: " + profileName + ", Account: " + accountName);
 
-                        var account = accounts.OpenSubKey(accountName);
+                        using var account = accounts.OpenSubKey(accountName);
                         var keyValueNames = account.GetValueNames();
                         foreach (var keyValueName in keyValueNames)
                         {
@@ -212,7 +212,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
             // static field, which is reopened when it is next used.
             using (baseKey)
             {
-                var outlookAddinKey = baseKey.OpenSubKey(registryPath);
+                using var outlookAddinKey = baseKey.OpenSubKey(registryPath);
 
                 // Per-add-in subkeys are preferred; plain values are listed only when there are no
                 // subkeys, and "EMPTY" marks a key that is missing or empty.
@@ -222,7 +222,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
                     foreach (var subKey in outlookAddinKey.GetSubKeyNames())
                     {
                         sb.AppendLine("-" + subKey);
-                        var subRegKey = outlookAddinKey.OpenSubKey(subKey);
+                        using var subRegKey = outlookAddinKey.OpenSubKey(subKey);
                         foreach (var value in subRegKey.GetValueNames())
                         {
                             sb.AppendLine($"\t{value}: {subRegKey.GetValue(value)}");
@@ -234,7 +234,9 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 {
                     foreach (var valueKeyName in outlookAddinKey.GetValueNames())
                     {
-                        sb.AppendLine($"\t{valueKeyName}: {outlookAddinKey.GetValue(valueKeyName)}");
+                        // Binary values, such as the DisabledItems entries, are shown as hex bytes.
+                        var data = outlookAddinKey.GetValue(valueKeyName);
+                        sb.AppendLine($"\t{valueKeyName}: {(data is byte[] bytes ? BitConverter.ToString(bytes) : data)}");
                     }
                 }
                 else

@@ -85,7 +85,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
             using (RegistryKey key = baseKey)
             {
 
-                var registryKey = key.OpenSubKey(registryPath);
+                using var registryKey = key.OpenSubKey(registryPath);
                 // Subkeys take priority; values set directly on a key that also has subkeys are
                 // not listed.
                 if (registryKey != null && registryKey.SubKeyCount > 0)
@@ -94,7 +94,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
                     foreach (var subkeyName in subkeyNames)
                     {
                         sb.AppendLine($"{subkeyName}");
-                        var regKey = registryKey.OpenSubKey(subkeyName);
+                        using var regKey = registryKey.OpenSubKey(subkeyName);
                         var registryKeyValueNames = regKey.GetValueNames();
 
                         foreach (var value in registryKeyValueNames)
@@ -108,7 +108,9 @@ namespace IxdeRio.Utils.LogCollector.Workers
                     var registryValueNames = registryKey.GetValueNames();
                     foreach (var registryValueName in registryValueNames)
                     {
-                        sb.AppendLine($"\t{registryValueName}: {registryKey.GetValue(registryValueName)}");
+                        // Binary values, such as the DisabledItems entries, are shown as hex bytes.
+                        var data = registryKey.GetValue(registryValueName);
+                        sb.AppendLine($"\t{registryValueName}: {(data is byte[] bytes ? BitConverter.ToString(bytes) : data)}");
                     }
                 }
                 else

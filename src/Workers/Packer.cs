@@ -38,9 +38,10 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 // Polls every 500 ms. The first delay lets workers start and register; a worker
                 // not yet in the dictionary is not waited on.
                 while (!CheckStatus())
-                    await Task.Delay(500);
+                    await Task.Delay(500, stoppingToken);
                 
                 PackEveryting(sourceDirectory, destination);
+                Directory.Delete(sourceDirectory, recursive: true);
             }
 
             catch (Exception e)
@@ -61,9 +62,6 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 Console.WriteLine("You may close this window....");
                 Console.ResetColor();
 
-                // Runs even when packing failed, so the log folder is removed whether or not the
-                // zip was made.
-                Directory.Delete(sourceDirectory, recursive: true);
                 // Shell execution opens the containing folder in the system file browser.
                 Process.Start(new ProcessStartInfo
                 {
