@@ -78,7 +78,7 @@ namespace LogCollector.Tests
             using var host = Program.CreateHostBuilder(Array.Empty<string>()).Build();
             await host.StartAsync();
             await host.Services.GetServices<IHostedService>().OfType<Packer>().Single().ExecuteTask;
-            _packageFolder = LogManagement.TargetFilename;
+            _packageFolder = LogManagement.TargetDirectory;
             await host.StopAsync();
 
             _zip = ZipFile.OpenRead(Path.Combine(AppContext.BaseDirectory, _packageFolder + ".zip"));

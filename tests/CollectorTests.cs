@@ -72,7 +72,7 @@ namespace LogCollector.Tests
         public async Task Packer_KeepsTheLogFolderWhenPackingFails()
         {
             // The fixture's run has made this run's zip already, so packing again throws.
-            var log = Path.Combine(AppContext.BaseDirectory, LogManagement.TargetFilename, "Kept.log");
+            var log = Path.Combine(AppContext.BaseDirectory, LogManagement.TargetDirectory, "Kept.log");
             Directory.CreateDirectory(Path.GetDirectoryName(log));
             File.WriteAllText(log, "kept");
             var packer = new Packer(NullLogger<Packer>.Instance);

@@ -10,7 +10,7 @@ namespace IxdeRio.Utils.LogCollector.Helper
         public const string DefaultFileTargetName = "file";
         public const string DefaultConsoleTargetName = "console";
 
-        public static string GetTargetFilename(string targetName)
+        public static string GetTargetDirectory(string targetName)
         {
             var fileTarget = GetTarget<FileTarget>(targetName);
 
@@ -30,7 +30,7 @@ namespace IxdeRio.Utils.LogCollector.Helper
         /// <summary>
         /// Recomputed on every access from the current NLog configuration.
         /// </summary>
-        public static string TargetFilename => GetTargetFilename(DefaultFileTargetName);
+        public static string TargetDirectory => GetTargetDirectory(DefaultFileTargetName);
 
     }
 }

@@ -43,7 +43,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
         {
             // Output goes beside the executable, under the shared LogManagement target folder.
             var basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string targetPath = Path.Combine(basePath, LogManagement.TargetFilename, "AddIn");
+            string targetPath = Path.Combine(basePath, LogManagement.TargetDirectory, "AddIn");
 
             string targetLogFolder = Path.Combine(targetPath, "Logs");
             Directory.CreateDirectory(targetLogFolder);

@@ -44,7 +44,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 Logger.LogInformation("Diagnostic Tool Path: " + diagnosticPath);
 
                 var basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                var targetPath = Path.Combine(basePath, LogManagement.TargetFilename, "DiagnosticTool");
+                var targetPath = Path.Combine(basePath, LogManagement.TargetDirectory, "DiagnosticTool");
                 Directory.CreateDirectory(targetPath);
 
                 CopyFiles(diagnosticPath, targetPath);

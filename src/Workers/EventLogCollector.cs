@@ -41,7 +41,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
                 $" and *[System[TimeCreated[@SystemTime <= '{periodEnd.ToUniversalTime():o}']]]";
 
             var basePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            var targetPath = Path.Combine(basePath, LogManagement.TargetFilename, "EventLogs");
+            var targetPath = Path.Combine(basePath, LogManagement.TargetDirectory, "EventLogs");
             string resultFilePath = Path.Combine(targetPath, "OutlookEvents.evtx");
             Directory.CreateDirectory(targetPath);
 

@@ -28,7 +28,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
         {
             // Log folder lives beside the executable and is named from the file target's
             // directory.
-            var sourceDirectory = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LogManagement.TargetFilename);
+            var sourceDirectory = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), LogManagement.TargetDirectory);
             var destination = sourceDirectory + ".zip";
             try
             {
