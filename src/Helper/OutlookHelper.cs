@@ -36,9 +36,9 @@ namespace IxdeRio.Utils.LogCollector.Helper
             string path64 = $"SOFTWARE\\Microsoft\\Office\\{version}\\Outlook";
             // A Bitness value under the native key points to the native path; otherwise the
             // WOW6432Node path is used.
-            var bitNess = Registry.LocalMachine.OpenSubKey(path64)?.GetValue("Bitness", string.Empty).ToString();
+            var bitness = Registry.LocalMachine.OpenSubKey(path64)?.GetValue("Bitness", string.Empty).ToString();
 
-            if(string.IsNullOrWhiteSpace(bitNess))
+            if(string.IsNullOrWhiteSpace(bitness))
                 return path32;
             return path64;
         }

@@ -20,12 +20,12 @@ namespace IxdeRio.Utils.LogCollector.Workers
         #region BaseService Overriden Methods
         protected override void ExecuteWork()
         {
-            GetAddinInformation();
+            GetInstalledPrograms();
         }
         #endregion
 
         #region Main Methods
-        private void GetAddinInformation()
+        private void GetInstalledPrograms()
         {
             string subkey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             string subKeyWow6432 = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";

@@ -71,35 +71,35 @@ namespace IxdeRio.Utils.LogCollector.Workers
         /// </summary>
         private string GetDontDisableList(string sid)
         {
-            var disabledItemsPath = OutlookHelper.GetOutlookRegistryPath(OutlookHelper.GetOutlookVersion());
-            var value = disabledItemsPath + @"\Resiliency\DoNotDisableAddinList";
+            var outlookRegistryPath = OutlookHelper.GetOutlookRegistryPath(OutlookHelper.GetOutlookVersion());
+            var registryPath = outlookRegistryPath + @"\Resiliency\DoNotDisableAddinList";
 
-            return GetAddInValuesFromRegistry(Registry.Users, sid + @"\" + value);
+            return GetAddInValuesFromRegistry(Registry.Users, sid + @"\" + registryPath);
         }
 
         private string GetDisabledAddins(string sid)
         {
-            var disabledItemsPath = OutlookHelper.GetOutlookRegistryPath(OutlookHelper.GetOutlookVersion());
-            var value = disabledItemsPath + @"\Resiliency\DisabledItems";
+            var outlookRegistryPath = OutlookHelper.GetOutlookRegistryPath(OutlookHelper.GetOutlookVersion());
+            var registryPath = outlookRegistryPath + @"\Resiliency\DisabledItems";
 
-            return GetAddInValuesFromRegistry(Registry.Users, sid + @"\" + value);
+            return GetAddInValuesFromRegistry(Registry.Users, sid + @"\" + registryPath);
         }
 
         private string GetLogonName(string sid)
         {
             try
             {
-                var wow64RegKey =
+                var wow6432NodeRegKey =
                     @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Windows NT\CurrentVersion\ProfileList\" + sid;
-                var wow32RegKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + sid;
+                var nativeRegKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\" + sid;
 
                 // On a 64-bit OS the non-WOW6432Node path is read, which is the native ProfileList
                 // key.
-                var key = Environment.Is64BitOperatingSystem
-                    ? Registry.GetValue(wow32RegKey, "ProfileImagePath", string.Empty)
-                    : Registry.GetValue(wow64RegKey, "ProfileImagePath", string.Empty);
+                var profileImagePath = Environment.Is64BitOperatingSystem
+                    ? Registry.GetValue(nativeRegKey, "ProfileImagePath", string.Empty)
+                    : Registry.GetValue(wow6432NodeRegKey, "ProfileImagePath", string.Empty);
 
-                var path = key.ToString();
+                var path = profileImagePath.ToString();
                 var splits = path.Split('\\');
 
                 // The last path segment is the profile folder name, for example "C:\Users\jdoe"
