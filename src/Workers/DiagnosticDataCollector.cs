@@ -72,12 +72,8 @@ namespace IxdeRio.Utils.LogCollector.Workers
             // A missing key or value results in an empty string, which the caller takes as "path
             // unknown".
             using var serviceKey = Registry.LocalMachine
-                .OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\IxvevanPhishDiag");
-            var path = serviceKey?.GetValue("ImagePath", string.Empty);
-
-            string stringPath = path?.ToString();
-
-            return string.IsNullOrEmpty(stringPath) ? string.Empty : stringPath;
+                .OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + SERVICE_NAME);
+            return serviceKey?.GetValue("ImagePath", string.Empty)?.ToString() ?? string.Empty;
         }
 
         private void CopyFiles(string sourcePath, string targetPath)

@@ -118,8 +118,8 @@ namespace IxdeRio.Utils.LogCollector.Workers
         {
             // The regex checks the overall SID shape and the prefix test narrows it to S-1-5-21-;
             // the length guard keeps Substring from throwing.
-            var result = Regex.IsMatch(input, @"^S-\d-\d+-(\d+-){1,14}\d+$");
-            return input.Length >= 9 && result && input.Substring(0, 9).Equals("S-1-5-21-");
+            return input.Length >= 9 && Regex.IsMatch(input, @"^S-\d-\d+-(\d+-){1,14}\d+$")
+                                     && input.Substring(0, 9).Equals("S-1-5-21-");
         }
 
         private string GetEmailAccounts(string sid)
@@ -169,8 +169,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
 
                 sb.AppendLine();
 
-                var profileNames = subkeyNames;
-                foreach (var profileName in profileNames)
+                foreach (var profileName in subkeyNames)
                 {
                     using var accounts = profileKey.OpenSubKey(profileName + @"\9375CFF0413111d3B88A00104B2A6676");
                     var accountNames = accounts?.GetSubKeyNames() ?? Array.Empty<string>();

@@ -87,8 +87,7 @@ namespace IxdeRio.Utils.LogCollector.Workers
         private bool CheckStatus()
         {
             // True only when every recorded status is true; an empty dictionary also gives true.
-            var result = WorkerChecker.Statuses.Values.Aggregate(true, (current, next) => current & next);
-            return result;
+            return WorkerChecker.Statuses.Values.Aggregate(true, (current, next) => current & next);
         }
 
     }
